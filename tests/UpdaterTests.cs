@@ -12,6 +12,7 @@ namespace DTALauncherUpdater.Tests
     public class UpdaterTests
     {
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        static readonly string Stub = Path.Combine(Root, "stubs/launcher");
         readonly string dir = Directory.CreateTempSubdirectory().FullName;
 
         public UpdaterTests()
@@ -60,7 +61,7 @@ namespace DTALauncherUpdater.Tests
         public void UpdatesTheLauncherOnceItHasExited()
         {
             Put("DTA.exe");
-            Put("Launcher.exe_u", Path.Combine(Root, "stubs/launcher"));
+            Put("Launcher.exe_u", Stub);
             Put("DTA", "/bin/sleep");
             var launcher = Process.Start(Path.Combine(dir, "DTA"), "5");
 
@@ -69,7 +70,7 @@ namespace DTALauncherUpdater.Tests
             Assert.True(launcher.HasExited);
             Assert.Equal(0, exitCode);
             Assert.False(Exists("Launcher.exe_u"));
-            Assert.Equal(File.ReadAllText(Path.Combine(Root, "stubs/launcher")), File.ReadAllText(Path.Combine(dir, "DTA.exe")));
+            Assert.Equal(File.ReadAllText(Stub), File.ReadAllText(Path.Combine(dir, "DTA.exe")));
             Assert.Contains("Launcher started in " + dir, output);
         }
 
@@ -78,7 +79,7 @@ namespace DTALauncherUpdater.Tests
         {
             Put("DTA_Launcher.exe");
             Put("Launcher.exe_u");
-            Put("DTA.exe", Path.Combine(Root, "stubs/launcher"));
+            Put("DTA.exe", Stub);
 
             var (exitCode, output) = Update();
 
