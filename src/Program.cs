@@ -62,6 +62,9 @@ namespace DTALauncherUpdater
                                 }
                             }
 
+                            foreach (Process process in processes)
+                                process.Dispose();
+
                             if (!found)
                                 break;
 
@@ -76,10 +79,10 @@ namespace DTALauncherUpdater
 
                         try
                         {
-                            // This branch deletes the update file without moving it and starts the
-                            // existing DTA.exe.
+                            // The old launcher and DTA.exe make way for the update, which is moved
+                            // in as DTA.exe and started.
                             File.Delete(path + "DTA_Launcher.exe");
-                            File.Delete(path + "Launcher.exe_u");
+                            File.Delete(path + "DTA.exe");
                         }
                         catch
                         {
@@ -87,9 +90,10 @@ namespace DTALauncherUpdater
                             // catch.
                             Thread.Sleep(5000);
                             File.Delete(path + "DTA_Launcher.exe");
-                            File.Delete(path + "Launcher.exe_u");
+                            File.Delete(path + "DTA.exe");
                         }
 
+                        File.Move(path + "Launcher.exe_u", path + "DTA.exe");
                         Process p = new Process();
                         // The relative name resolves against the current directory, not against
                         // path.
@@ -108,6 +112,8 @@ namespace DTALauncherUpdater
                             if (processes.GetLength(0) == 0)
                                 break;
 
+                            foreach (Process process in processes)
+                                process.Dispose();
 
                             Application.DoEvents();
                             Thread.Sleep(50);

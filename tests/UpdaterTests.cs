@@ -75,17 +75,18 @@ namespace DTALauncherUpdater.Tests
         }
 
         [Fact]
-        public void WithTheOldLauncherPresentDeletesTheUpdateAndStartsTheExistingLauncher()
+        public void WithTheOldLauncherPresentDeletesItAndInstallsTheUpdate()
         {
             Put("DTA_Launcher.exe");
-            Put("Launcher.exe_u");
-            Put("DTA.exe", Stub);
+            Put("Launcher.exe_u", Stub);
+            Put("DTA.exe");
 
             var (exitCode, output) = Update();
 
             Assert.Equal(0, exitCode);
             Assert.False(Exists("DTA_Launcher.exe"));
             Assert.False(Exists("Launcher.exe_u"));
+            Assert.Equal(File.ReadAllText(Stub), File.ReadAllText(Path.Combine(dir, "DTA.exe")));
             Assert.Contains("Launcher started in " + dir, output);
         }
 
