@@ -44,12 +44,12 @@ namespace DTALauncherUpdater
 
                             // The wait ends once no process has this name, or none of them carries
                             // the expected product name.
-                            if (processes.GetLength(0) <= 0)
+                            if (processes.Length <= 0)
                                 break;
 
                             bool found = false;
 
-                            for (int i = 0; i < processes.GetLength(0); i++)
+                            for (int i = 0; i < processes.Length; i++)
                             {
                                 // Only processes whose product name matches count, so an unrelated
                                 // program with the same name does not stall the update. Reading
@@ -109,7 +109,7 @@ namespace DTALauncherUpdater
                         {
                             Process[] processes = Process.GetProcessesByName("DTA");
 
-                            if (processes.GetLength(0) == 0)
+                            if (processes.Length == 0)
                                 break;
 
                             foreach (Process process in processes)
